@@ -45,7 +45,7 @@ namespace BuildUpUpdater.Tests
             return new UpdaterCore(Payload(url));
         }
 
-        private string Instance(string parent, string folder, string packUrl = null, string command = null)
+        private string CreateInstance(string parent, string folder, string packUrl = null, string command = null)
         {
             string root = Path.Combine(temp, parent, folder);
             Directory.CreateDirectory(Path.Combine(root, ".minecraft"));
@@ -102,9 +102,9 @@ namespace BuildUpUpdater.Tests
         [Fact]
         public void DiscoverFindsThePackOnceAndNamesBrokenPackFolders()
         {
-            string pack = Instance("Prism/instances", "BuildUp");
-            Instance("Prism/instances", "Vanilla", "");
-            Instance("Prism/instances", "Broken", null, "echo hi");
+            string pack = CreateInstance("Prism/instances", "BuildUp");
+            CreateInstance("Prism/instances", "Vanilla", "");
+            CreateInstance("Prism/instances", "Broken", null, "echo hi");
             UpdaterCore core = Core();
             List<Instance> found = core.Discover(new[] { Path.Combine(temp, "Prism"), pack, Path.Combine(temp, "missing") });
             Assert.Equal(new[] { pack }, found.Select(i => i.Root));
@@ -114,7 +114,7 @@ namespace BuildUpUpdater.Tests
         [Fact]
         public void DiscoverFollowsInstanceDir()
         {
-            string pack = Instance("Prism/Spiele", "BuildUp");
+            string pack = CreateInstance("Prism/Spiele", "BuildUp");
             File.WriteAllText(Path.Combine(temp, "Prism", "prismlauncher.cfg"), "[General]\nInstanceDir=Spiele\n");
             Assert.Equal(pack, Assert.Single(Core().Discover(new[] { Path.Combine(temp, "Prism") })).Root);
         }
@@ -124,7 +124,7 @@ namespace BuildUpUpdater.Tests
         [InlineData(".minecraft")]
         public void ChosenFolderLeadsToTheInstance(string below)
         {
-            string pack = Instance("Prism/instances", "BuildUp");
+            string pack = CreateInstance("Prism/instances", "BuildUp");
             Instance found = Assert.Single(Core().Discover(new[] { Path.Combine(pack, below) }));
             Assert.Equal(pack, found.Root);
             Assert.Equal("BuildUp", found.Name);
@@ -136,7 +136,7 @@ namespace BuildUpUpdater.Tests
         {
             Serve("{\"minecraft\": \"1.21.1\", \"neoforge\": \"21.1.77\"}");
             UpdaterCore core = Core();
-            Instance selected = Assert.Single(core.Discover(new[] { Instance("Prism/instances", "BuildUp") }));
+            Instance selected = Assert.Single(core.Discover(new[] { CreateInstance("Prism/instances", "BuildUp") }));
             Instance updated = core.UpdateCancelable(selected, UpdaterCore.EnsureClosed, null, CancellationToken.None, null);
             Assert.Equal("21.1.77", updated.NeoForge);
             string profile = File.ReadAllText(Path.Combine(selected.Root, "mmc-pack.json"));
@@ -157,7 +157,7 @@ namespace BuildUpUpdater.Tests
         {
             Serve(release);
             UpdaterCore core = Core();
-            Instance selected = core.Inspect(Instance("Prism/instances", "BuildUp"));
+            Instance selected = core.Inspect(CreateInstance("Prism/instances", "BuildUp"));
             Dictionary<string, string> before = Snapshot();
             IOException error = Assert.Throws<IOException>(() => core.UpdateCancelable(selected, UpdaterCore.EnsureClosed, null, CancellationToken.None, null));
             Assert.Contains("passen nicht", error.Message);
@@ -171,7 +171,7 @@ namespace BuildUpUpdater.Tests
         [InlineData("games", "zwei Spielordner")]
         public void InspectRefusesInstancesItCannotUpdate(string fault, string message)
         {
-            string root = Instance("Prism/instances", "BuildUp", fault == "foreign" ? "https://other.example" : null, fault == "helper" ? "powershell -File \"$INST_MC_DIR\\start.ps1\"" : null);
+            string root = CreateInstance("Prism/instances", "BuildUp", fault == "foreign" ? "https://other.example" : null, fault == "helper" ? "powershell -File \"$INST_MC_DIR\\start.ps1\"" : null);
             if (fault == "patch") Directory.CreateDirectory(Path.Combine(root, "patches"));
             if (fault == "patch") File.WriteAllText(Path.Combine(root, "patches", "net.neoforged.json"), "{}");
             if (fault == "games") Directory.CreateDirectory(Path.Combine(root, "minecraft"));
@@ -183,7 +183,7 @@ namespace BuildUpUpdater.Tests
         {
             Serve("{\"minecraft\": \"1.21.1\", \"neoforge\": \"21.1.77\"}");
             UpdaterCore core = Core();
-            Instance selected = core.Inspect(Instance("Prism/instances", "BuildUp"));
+            Instance selected = core.Inspect(CreateInstance("Prism/instances", "BuildUp"));
             string local = Path.Combine(selected.Game, "update-pack.ps1");
             File.WriteAllText(local, "# BuildUp helper revision: 2\r\nWrite-Host local\r\n");
             core.UpdateCancelable(selected, UpdaterCore.EnsureClosed, null, CancellationToken.None, null);
@@ -195,7 +195,7 @@ namespace BuildUpUpdater.Tests
         public void FailureAfterTheFirstWriteRollsEveryFileBack()
         {
             UpdaterCore core = Core();
-            Instance selected = core.Inspect(Instance("Prism/instances", "BuildUp"));
+            Instance selected = core.Inspect(CreateInstance("Prism/instances", "BuildUp"));
             Dictionary<string, string> before = Snapshot();
             Assert.Throws<IOException>(() => core.Apply(selected, UpdaterCore.EnsureClosed, written => { if (written == 3) throw new IOException("Datenträger voll"); }));
             Dictionary<string, string> after = Snapshot();
@@ -218,7 +218,7 @@ namespace BuildUpUpdater.Tests
         {
             Serve(null);
             UpdaterCore core = Core();
-            Instance selected = core.Inspect(Instance("Prism/instances", "BuildUp"));
+            Instance selected = core.Inspect(CreateInstance("Prism/instances", "BuildUp"));
             Dictionary<string, string> before = Snapshot();
             using (CancellationTokenSource cancellation = new CancellationTokenSource(500))
                 Assert.ThrowsAny<OperationCanceledException>(() => core.UpdateCancelable(selected, UpdaterCore.EnsureClosed, null, cancellation.Token, null));
