@@ -83,7 +83,7 @@ namespace BuildUpUpdater
         public void RefreshRelease(CancellationToken cancellation)
         {
             cancellation.ThrowIfCancellationRequested();
-            TimeoutState state = new TimeoutState { timedOut = 0 };
+            TimeoutState state = new TimeoutState();
             try
             {
                 Uri url = new Uri(Get("public_url").TrimEnd('/') + "/current.json");
