@@ -40,7 +40,7 @@ namespace BuildUpUpdater
             layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
             // Row 6 holds the status box. It is the only row that takes the remaining height, and
             // every other row sizes to its content.
-            for (int i = 0; i < 8; i++) layout.RowStyles.Add(new RowStyle(i == 6 ? SizeType.Percent : SizeType.AutoSize, i == 6 ? 100 : 0));
+            for (int i = 0; i < layout.RowCount; i++) layout.RowStyles.Add(new RowStyle(i == 6 ? SizeType.Percent : SizeType.AutoSize, i == 6 ? 100 : 0));
 
             layout.Controls.Add(new Label { Text = "BuildUp aktualisieren", AutoSize = true, Font = new Font("Segoe UI", 18F, FontStyle.Bold), Margin = new Padding(0, 0, 0, 10) });
             layout.Controls.Add(new Label { Text = "Schließe Minecraft und Prism. Klicke danach unten auf Aktualisieren.\nDeine Karten, Wegpunkte und Welten bleiben erhalten.", AutoSize = true, Margin = new Padding(0, 0, 0, 18) });
