@@ -173,7 +173,7 @@ namespace BuildUpUpdater
                         : "Mehrere Instanzen gefunden. Wähle oben die aus, mit der du spielst.";
                     // Discovery errors are shown only when nothing was found; with at least one
                     // match they would distract from the choice.
-                    if (found.Count == 0 && core.DiscoveryErrors.Count > 0) status.Text += "\r\n\r\n" + string.Join("\r\n", (IEnumerable<string>)core.DiscoveryErrors);
+                    if (found.Count == 0 && core.DiscoveryErrors.Count > 0) status.Text += "\r\n\r\n" + string.Join("\r\n", core.DiscoveryErrors);
                 }
             }
             catch (OperationCanceledException) { status.Text = "Suche abgebrochen. Es wurde nichts geändert."; }
